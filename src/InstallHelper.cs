@@ -313,16 +313,16 @@ namespace InstallPartner
 		}
 
 		/// <summary>
-		/// The copy keeps the source's application names, but AddSelection gives each one the next
-		/// free order in the new profile, in the order Select returns them. An unknown source name
-		/// gives ID 0 and usually copies nothing.
+		/// The copy keeps the source's application names, and AddSelection gives each one the next
+		/// free order in the new profile, in the source's EnumOrder. An unknown source name gives
+		/// ID 0 and usually copies nothing.
 		/// </summary>
 		public int CopyProfile(string sourceProfileName, string destinationProfileName)
 		{
 			int newProfileId = this.AddProfile(destinationProfileName);
 			int currentProfileId = this.GetProfileId(sourceProfileName);
 
-			DataRow[] profileApplicationRows = Applications.Tables[ProfileApplicationTable].Select(string.Format("{0} = {1}", ProfileIdColumn, currentProfileId));
+			DataRow[] profileApplicationRows = Applications.Tables[ProfileApplicationTable].Select(string.Format("{0} = {1}", ProfileIdColumn, currentProfileId), EnumOrderColumn + " ASC");
 
 			if (profileApplicationRows != null)
 			{
@@ -502,7 +502,7 @@ namespace InstallPartner
 			{
                 int enumOrder = this.GetEnumOrder(profileId, applicationName) + 1;
 
-                if (enumOrder < Applications.Tables[ProfileApplicationTable].Rows.Count)
+                if (enumOrder < this.GetNextEnumOrder(profileId))
 				{
 					DataRow[] movedRows = Applications.Tables[ProfileApplicationTable].Select(string.Format("{0} = {1} AND {2} >= {3}", ProfileIdColumn, profileId, InstallHelper.EnumOrderColumn, enumOrder), EnumOrderColumn + " ASC");
 
@@ -538,10 +538,11 @@ namespace InstallPartner
 				{
 					StreamReader outputReader = runProcess.StandardOutput;
 					_processId = runProcess.Id;
+					// Output is read before waiting, so a full pipe cannot block the process.
+					output = outputReader.ReadToEnd().Trim();
 					// int.MaxValue - 1 ms is a wait of roughly 24.8 days.
 					runProcess.WaitForExit(int.MaxValue - 1);
 					runProcess.Close();
-					output = outputReader.ReadToEnd().Trim();
 					outputReader.Close();
 				}
 
