@@ -538,7 +538,10 @@ namespace InstallPartner
 				{
 					StreamReader outputReader = runProcess.StandardOutput;
 					_processId = runProcess.Id;
-					// Output is read before waiting, so a full pipe cannot block the process.
+					// Input is closed and error output is drained in the background, and output is
+					// read before waiting, so the process neither waits on input nor blocks on a full pipe.
+					runProcess.StandardInput.Close();
+					runProcess.BeginErrorReadLine();
 					output = outputReader.ReadToEnd().Trim();
 					// int.MaxValue - 1 ms is a wait of roughly 24.8 days.
 					runProcess.WaitForExit(int.MaxValue - 1);
@@ -559,14 +562,24 @@ namespace InstallPartner
 		}
 
 		/// <summary>
-		/// Does nothing when no process is running, because _processId is 0 then.
+		/// Does nothing when no process is running, because _processId is 0 then, or when the
+		/// process exits before RunProcess resets it.
 		/// </summary>
 		public void CancelProcess()
 		{
 			if (this._processId > 0)
 			{
-				Process runProcess = Process.GetProcessById(this._processId);
-				runProcess.Kill();
+				try
+				{
+					Process runProcess = Process.GetProcessById(this._processId);
+					runProcess.Kill();
+				}
+				catch (ArgumentException)
+				{
+				}
+				catch (InvalidOperationException)
+				{
+				}
 			}
 		}
 

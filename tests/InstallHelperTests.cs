@@ -261,12 +261,16 @@ namespace InstallPartner.Tests
 		}
 
 		[Fact(Timeout = 20000)]
-		public async Task RunProcess_ReadsOutputLargerThanThePipe()
+		public async Task RunProcess_NeitherBlocksOnAFullPipeNorWaitsOnInput()
 		{
 			string output = await Task.Run(() => new InstallHelper().RunProcess("seq", "1 200000"), TestContext.Current.CancellationToken);
+			string afterErrorOutput = await Task.Run(() => new InstallHelper().RunProcess("sh", "-c \"seq 1 200000 >&2; echo done\""), TestContext.Current.CancellationToken);
+			string inputRead = await Task.Run(() => new InstallHelper().RunProcess("cat", string.Empty), TestContext.Current.CancellationToken);
 
 			Assert.StartsWith("1\n2\n", output);
 			Assert.EndsWith("\n200000", output);
+			Assert.Equal("done", afterErrorOutput);
+			Assert.Equal(string.Empty, inputRead);
 		}
 
 		[Fact]
