@@ -603,7 +603,7 @@ namespace InstallPartner
 		private int GetNextId(string tableName)
 		{
 			int id = 0;
-			DataRow[] maxRows = Applications.Tables[tableName].Select(string.Empty, "ID DESC");
+			DataRow[] maxRows = Applications.Tables[tableName].Select(string.Empty, string.Format("{0} DESC", IdColumn));
 
 			if (maxRows != null && maxRows.Length > 0)
 			{
