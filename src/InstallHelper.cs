@@ -320,9 +320,9 @@ namespace InstallPartner
 		public int CopyProfile(string sourceProfileName, string destinationProfileName)
 		{
 			int newProfileId = this.AddProfile(destinationProfileName);
-			int currentProfileId = this.GetProfileId(sourceProfileName);
+			int sourceProfileId = this.GetProfileId(sourceProfileName);
 
-			DataRow[] profileApplicationRows = Applications.Tables[ProfileApplicationTable].Select(string.Format("{0} = {1}", ProfileIdColumn, currentProfileId), EnumOrderColumn + " ASC");
+			DataRow[] profileApplicationRows = Applications.Tables[ProfileApplicationTable].Select(string.Format("{0} = {1}", ProfileIdColumn, sourceProfileId), EnumOrderColumn + " ASC");
 
 			if (profileApplicationRows != null)
 			{
