@@ -629,10 +629,6 @@ namespace InstallPartner
 			{
                 enumOrder = (int)maxRows[0][EnumOrderColumn] + 1;
 			}
-			else
-			{
-				enumOrder = 0;
-			}
 
 			return enumOrder;
 		}
@@ -649,10 +645,6 @@ namespace InstallPartner
             if (profileApplicationRows != null && profileApplicationRows.Length > 0)
             {
                 enumOrder = (int)profileApplicationRows[0][InstallHelper.EnumOrderColumn];
-            }
-            else
-            {
-                enumOrder = 0;
             }
 
 			return enumOrder;
